@@ -1,0 +1,9 @@
+namespace Brimerel.Agent.CheckForUpdates.Logic
+{
+    public enum UpdateToWixStatus
+    {
+        Starting,
+        UpdateCancelled,
+        UpgradeComplete
+    }
+}

@@ -184,8 +184,11 @@ namespace Brimerel.Agent.CheckForUpdates.Logic.Tests
         public void DownloadFails_CancelsAndLetsALaterCheckRun(string installer)
         {
             Release("2.0.0");
-            _server.Files.TryRemove("AgentInstaller.exe", out _);
-            if (installer != null)
+            if (installer == null)
+            {
+                _server.Files.TryRemove("AgentInstaller.exe", out _);
+            }
+            else
             {
                 _server.Files["AgentInstaller.exe"] = Encoding.ASCII.GetBytes(installer);
             }

@@ -93,6 +93,13 @@ namespace Brimerel.Agent.CheckForUpdates.Logic
             {
                 AgentUpgradeError = "Error checking for new agent version";
                 _logger.Error(ex, AgentUpgradeError);
+                if (IsApplyingUpdate)
+                {
+                    _updaterArgs.UpdateStatus(UpdateToWixStatus.UpdateCancelled);
+                    OnUpgradeStatusChanged?.Invoke(new UpgradeStatusEventArgs(UpdateToWixStatus.UpdateCancelled), AgentUpgradeError);
+                    IsApplyingUpdate = false;
+                    isInstallingNewVersion = false;
+                }
             }
             finally
             {

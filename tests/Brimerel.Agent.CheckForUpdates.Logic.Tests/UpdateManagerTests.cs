@@ -99,14 +99,19 @@ namespace Brimerel.Agent.CheckForUpdates.Logic.Tests
         {
             Release("2.0.0");
             Directory.CreateDirectory(Download);
-            File.Copy(InstallerBuild, Path.Combine(Download, "AgentInstaller.exe"));
+            var installer = Path.Combine(Download, "AgentInstaller.exe");
+            File.WriteAllText(installer, "damaged");
             _server.Files.TryRemove("AgentInstaller.exe", out _);
             _args.IsStartedFromSquirrel = true;
 
             _manager.CheckForWixUpdates(_args);
+            File.Copy(InstallerBuild, installer, true);
+            _manager.CheckForWixUpdates(_args);
 
             Assert.Equal(new[] { "Installer started with arguments: []" }, InstallerStarts(1));
-            Assert.Equal(new[] { "Event UpgradeComplete " }, StatusesAndEvents);
+            var seen = StatusesAndEvents;
+            Assert.Equal(new[] { "Event UpgradeComplete ", "Status UpdateCancelled", "Event UpdateCancelled Error checking for new agent version" }, seen.Take(3));
+            Assert.StartsWith("Event UpgradeComplete", Assert.Single(seen.Skip(3)));
         }
 
         [Fact]

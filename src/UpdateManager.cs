@@ -18,6 +18,7 @@ namespace Brimerel.Agent.CheckForUpdates.Logic
         public string AgentUpgradeError;
         private bool isInstallingNewVersion;
         private string _cloudVersionAvailable;
+        private string _installerFile;
         private UpdaterArgs _updaterArgs;
 
         public bool IsCheckingForUpdates { get; private set; }
@@ -255,6 +256,7 @@ namespace Brimerel.Agent.CheckForUpdates.Logic
         private void StartInstallDirectly(string installerFileNameFull)
         {
             isInstallingNewVersion = true;
+            _installerFile = installerFileNameFull;
             Thread.Sleep(300);
             if (!File.Exists(installerFileNameFull)) throw new Exception("installer file does not exist at " + installerFileNameFull);
 
@@ -272,7 +274,7 @@ namespace Brimerel.Agent.CheckForUpdates.Logic
                 {
                     StartInfo =
                     {
-                        FileName = GetInstallerFile(),
+                        FileName = _installerFile,
                         //if app is started from Squirrel -silent must not be passed
                         Arguments = _updaterArgs.IsStartedFromSquirrel ? "" : "-silent"
                     }

@@ -189,9 +189,7 @@ namespace Brimerel.Agent.CheckForUpdates.Logic
         [ExcludeFromCodeCoverage]
         private string GetInstallerFile()
         {
-            var localFile = Path.Combine(_paths.DownloadInstallerPath(_updaterArgs.Environment, _cloudVersionAvailable), Path.GetFileName(_paths.AgentInstallerUrl));
-
-            return localFile;
+            return Path.Combine(_paths.DownloadInstallerPath(_updaterArgs.Environment, _cloudVersionAvailable), Path.GetFileName(_paths.AgentInstallerUrl));
         }
 
         [ExcludeFromCodeCoverage]

@@ -133,14 +133,14 @@ namespace Brimerel.Agent.CheckForUpdates.Logic
 
         private Version GetLocalAgentVersion()
         {
-            var installerInProgramFiles = @"C:\Program Files\Brimerel\InstConnectAgent\InstrumentAgentService\Brimerel.Agent.Service.exe";
+            var installedAgentService = @"C:\Program Files\Brimerel\InstConnectAgent\InstrumentAgentService\Brimerel.Agent.Service.exe";
 
-            if (!File.Exists(installerInProgramFiles))
+            if (!File.Exists(installedAgentService))
             {
                 return new Version("0.0.0");
             }
 
-            var fileVersionInfo = FileVersionInfo.GetVersionInfo(installerInProgramFiles);
+            var fileVersionInfo = FileVersionInfo.GetVersionInfo(installedAgentService);
             return new Version(fileVersionInfo.ProductMajorPart, fileVersionInfo.ProductMinorPart, fileVersionInfo.ProductBuildPart);
         }
 
@@ -153,9 +153,9 @@ namespace Brimerel.Agent.CheckForUpdates.Logic
                 _webClient = new WebClient();
             }
 
-            var apiPageAsString = _webClient.DownloadString(releasesManifestUrl);
+            var releasesManifest = _webClient.DownloadString(releasesManifestUrl);
 
-            var cloudVersionMatch = Regex.Match(apiPageAsString, @"^InstrumentAgentInstallerManifest, Version:(\d+\.\d+\.\d+),");
+            var cloudVersionMatch = Regex.Match(releasesManifest, @"^InstrumentAgentInstallerManifest, Version:(\d+\.\d+\.\d+),");
 
             if (!cloudVersionMatch.Success)
             {
